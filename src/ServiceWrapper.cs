@@ -1,0 +1,27 @@
+using System.ServiceModel;
+
+namespace KactusDiscovery
+{
+    /// <summary>
+    /// Creates a WCF channel of contract T to the application server at
+    /// net.tcp://valueA:valueB/{name of T}, over NetTcpBinding without security, since the contract
+    /// requires a session.
+    /// </summary>
+    public class ServiceWrapper<T>
+    {
+        /// <summary>
+        /// The channel created by the constructor; it is also an IClientChannel.
+        /// </summary>
+        public T Channel { get; private set; }
+
+        /// <summary>
+        /// valueA is the application server's host name and valueB its port.
+        /// </summary>
+        public ServiceWrapper(string valueA, string valueB)
+        {
+            ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
+                new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name));
+            Channel = factory.CreateChannel();
+        }
+    }
+}
