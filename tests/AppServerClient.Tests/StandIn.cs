@@ -1,0 +1,57 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+
+namespace AppServerClient.Tests
+{
+    /// <summary>
+    /// The stand-in application server from stubs/AppServer, run as its own process on a free
+    /// loopback port with the providers Clientes and Pedidos.
+    /// </summary>
+    public class StandIn : IDisposable
+    {
+        public string Port;
+        private Process process;
+
+        public StandIn()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Port = ((IPEndPoint)probe.LocalEndpoint).Port.ToString();
+            probe.Stop();
+            Start();
+        }
+
+        /// <summary>
+        /// Stops the process, which drops every connection, and starts it again on the same port.
+        /// </summary>
+        public void Restart()
+        {
+            Dispose();
+            Start();
+        }
+
+        private void Start()
+        {
+            string path = typeof(StandIn).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "AppServer").Value;
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", new[] { "exec", path, Port, "Clientes", "Pedidos" });
+            start.RedirectStandardOutput = true;
+            process = Process.Start(start);
+            ManualResetEventSlim listening = new ManualResetEventSlim();
+            process.OutputDataReceived += (sender, e) => listening.Set();
+            process.BeginOutputReadLine();
+            if (!listening.Wait(TimeSpan.FromSeconds(30)))
+                throw new TimeoutException("stubs/AppServer did not start");
+        }
+
+        public void Dispose()
+        {
+            process.Kill(true);
+            process.WaitForExit();
+        }
+    }
+}
