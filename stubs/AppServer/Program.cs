@@ -29,10 +29,11 @@ namespace AppServer
             TcpListener listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
             listener.Start();
             Console.WriteLine("Servidor de aplicaciones de prueba en 127.0.0.1:" + args[0]);
+            string[] providers = args.Skip(1).ToArray();
             while (true)
             {
                 TcpClient client = listener.AcceptTcpClient();
-                Task.Run(() => Serve(client, new AppServerService(args.Skip(1).ToArray())));
+                Task.Run(() => Serve(client, new AppServerService(providers)));
             }
         }
 
