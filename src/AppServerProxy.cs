@@ -65,12 +65,9 @@ namespace AppServerClient
             }
             catch (TimeoutException te)
             {
-                // A timeout is retried the same way as a dropped connection, so the updates may be
-                // sent twice if the first call reached the server.
-                this.InicializaServer();
-                object o = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (o == null) return DBNull.Value;
-                return o;
+                // A timeout is not retried: the server may already have applied the updates, so
+                // the caller gets the inactivity message instead.
+                throw new System.Runtime.InteropServices.COMException(te.GetType().FullName + Message);
             }
             catch (Exception e)
             {
@@ -499,8 +496,8 @@ namespace AppServerClient
             }
             catch (CommunicationException ce)
             {
-                // EjecutarSQL retries once after reconnecting on both communication failures and
-                // timeouts. Retry exceptions are not caught and reach the caller unwrapped.
+                // EjecutarSQL retries once after reconnecting on a communication failure. Retry
+                // exceptions are not caught and reach the caller unwrapped.
                 this.InicializaServer();
                 Object[] dataIN = (Object[])pDataIN;
                 Object[] lDataOUT;
@@ -510,12 +507,8 @@ namespace AppServerClient
             }
             catch (TimeoutException te)
             {
-                this.InicializaServer();
-                Object[] dataIN = (Object[])pDataIN;
-                Object[] lDataOUT;
-                int localEjecutarSQL = com.EjecutarSQL(dataIN, out lDataOUT, out pStError);
-                pDataOUT = lDataOUT;
-                return localEjecutarSQL;
+                // A timeout is not retried, since the server may already have run the statement.
+                throw new System.Runtime.InteropServices.COMException(te.GetType().FullName + "  " + Message);
             }
             catch (Exception e)
             {
@@ -567,13 +560,15 @@ namespace AppServerClient
         }
 
         /// <summary>
-        /// Must be called before any service method. Each call replaces com with a new channel, and
-        /// the previous channel is neither closed nor aborted here.
+        /// Must be called before any service method. Each call aborts the previous channel and
+        /// replaces com with a new one.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+                ((IClientChannel)com).Abort();
             ServiceWrapper<IAppServerService> com2 = new ServiceWrapper<IAppServerService>(valueA, valueB);
             com = com2.Channel;
         }

@@ -1,5 +1,7 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using Xunit;
 
 namespace AppServerClient.Tests
@@ -121,6 +123,34 @@ namespace AppServerClient.Tests
             string error;
             Assert.Equal(0, proxy.EjecutarSQL(new object[] { "SELECT 1" }, out dataOut, out error));
             Assert.Equal(new object[] { "SELECT 1" }, dataOut);
+        }
+
+        [Fact]
+        public void Timeout_IsNotRetriedWhereTheServerMayAlreadyHaveDoneTheWork()
+        {
+            Login();
+            int errorCount;
+            object ownerData = null;
+            TimeOutWhileTheServerPauses();
+            COMException e = Assert.Throws<COMException>(() => proxy.AS_ApplyUpdates("Clientes", new object[] { 1 }, -1, out errorCount, ref ownerData));
+            Assert.Equal(typeof(TimeoutException).FullName + Inactividad, e.Message);
+            proxy.Set_Appserver("localhost", server.Port);
+            Login();
+            object dataOut;
+            string error;
+            TimeOutWhileTheServerPauses();
+            e = Assert.Throws<COMException>(() => proxy.EjecutarSQL(new object[] { "DELETE" }, out dataOut, out error));
+            Assert.Equal(typeof(TimeoutException).FullName + "  " + Inactividad, e.Message);
+        }
+
+        /// <summary>
+        /// Gives the proxy's channel a one-second timeout and pauses the server for three.
+        /// </summary>
+        private void TimeOutWhileTheServerPauses()
+        {
+            object channel = typeof(AppServerProxy).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(proxy);
+            ((IContextChannel)channel).OperationTimeout = TimeSpan.FromSeconds(1);
+            server.Pause(TimeSpan.FromSeconds(3));
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace AppServerClient.Tests
 {
@@ -33,6 +34,16 @@ namespace AppServerClient.Tests
         {
             Dispose();
             Start();
+        }
+
+        /// <summary>
+        /// Stops the process for the given time without closing its connections: calls made then
+        /// reach it, and it answers them when it goes on.
+        /// </summary>
+        public void Pause(TimeSpan time)
+        {
+            Process.Start("kill", new[] { "-STOP", process.Id.ToString() }).WaitForExit();
+            Task.Delay(time).ContinueWith(t => Process.Start("kill", new[] { "-CONT", process.Id.ToString() }).WaitForExit());
         }
 
         private void Start()
