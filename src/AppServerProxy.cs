@@ -35,8 +35,8 @@ namespace AppServerClient
         /// Connection arguments from the last Set_Appserver call, reused by InicializaServer to
         /// rebuild the channel.
         /// </summary>
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
 
         #region BD OPEN
 
@@ -552,7 +552,7 @@ namespace AppServerClient
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             // The login's output and error text overwrite g_data_out and g_Txterror on every
             // reconnect.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
@@ -563,13 +563,13 @@ namespace AppServerClient
         /// Must be called before any service method. Each call aborts the previous channel and
         /// replaces com with a new one.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             if (com != null)
                 ((IClientChannel)com).Abort();
-            ServiceWrapper<IAppServerService> com2 = new ServiceWrapper<IAppServerService>(valueA, valueB);
+            ServiceWrapper<IAppServerService> com2 = new ServiceWrapper<IAppServerService>(host, port);
             com = com2.Channel;
         }
 

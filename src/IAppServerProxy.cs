@@ -16,7 +16,7 @@ namespace AppServerClient
         /// Must be called before any other member, since it creates the service channel that all
         /// other calls use.
         /// </summary>
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         int ProgramLogin(object p_data_in, out Object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out Object pDataOUT);
         System.DateTime BuscarFechaServidor();

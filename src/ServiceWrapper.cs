@@ -4,7 +4,7 @@ namespace KactusDiscovery
 {
     /// <summary>
     /// Creates a WCF channel of contract T to the application server at
-    /// net.tcp://valueA:valueB/{name of T}, over NetTcpBinding without security, since the contract
+    /// net.tcp://host:port/{name of T}, over NetTcpBinding without security, since the contract
     /// requires a session.
     /// </summary>
     public class ServiceWrapper<T>
@@ -15,12 +15,12 @@ namespace KactusDiscovery
         public T Channel { get; private set; }
 
         /// <summary>
-        /// valueA is the application server's host name and valueB its port.
+        /// Takes the application server's host name and port.
         /// </summary>
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string host, string port)
         {
             ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name));
+                new EndpointAddress("net.tcp://" + host + ":" + port + "/" + typeof(T).Name));
             Channel = factory.CreateChannel();
         }
     }
