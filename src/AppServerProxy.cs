@@ -434,8 +434,7 @@ namespace AppServerClient
                 // The cast is inside the try, so a value that is not object[] surfaces as a
                 // COMException naming InvalidCastException.
                 Object[] dataIN = (Object[])pDataIN;
-                int localGenerarRMT = com.GenerarRMT(dataIN);
-                return localGenerarRMT;
+                return com.GenerarRMT(dataIN);
             }
             catch (FaultException fe)
             {
@@ -569,8 +568,7 @@ namespace AppServerClient
             g_port = port;
             if (com != null)
                 ((IClientChannel)com).Abort();
-            ServiceWrapper<IAppServerService> com2 = new ServiceWrapper<IAppServerService>(host, port);
-            com = com2.Channel;
+            com = new ServiceWrapper<IAppServerService>(host, port).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
